@@ -12,7 +12,6 @@ using System.Runtime;
 using MathNet.Numerics.Distributions;
 using MathNet.Numerics.Random;
 using MathNet.Numerics.LinearAlgebra.Single;
-using MathNet.Numerics.LinearAlgebra.Generic;
 
 namespace HPSO
 {
@@ -40,7 +39,7 @@ namespace HPSO
         private int m_VariablesNumber;
         private long[][] m_B, m_A;
         private Matrix m_MatrixB, m_MatrixA;
-        private MathNet.Numerics.Random.AbstractRandomNumberGenerator R = new MathNet.Numerics.Random.MersenneTwister();
+        private MathNet.Numerics.Random.RandomSource R = new MathNet.Numerics.Random.MersenneTwister();
         private int iteration;
         #endregion
 
@@ -135,7 +134,7 @@ namespace HPSO
 
         public Matrix ConverttoMatrix(int[] result)
         {//turns a result into a order matrix
-            Matrix orderMatrix = new DenseMatrix(m_VariablesNumber, m_VariablesNumber, 0);
+            Matrix orderMatrix = DenseMatrix.Create(m_VariablesNumber, m_VariablesNumber, 0);
             for (int i = 0; i < m_VariablesNumber; i++)
             {
                 // Builds a 0/1 matrix with a single 1 in each row, at column result[i]. Velocity
@@ -228,7 +227,7 @@ namespace HPSO
                 // personal best.
                 all_bestfitness[j] = int.MaxValue;
                 all_velocity[j] = new DenseMatrix(m_VariablesNumber);
-                all_velocity[j] = (Matrix)all_velocity[j].Random(m_VariablesNumber, m_VariablesNumber, dis);
+                all_velocity[j] = DenseMatrix.CreateRandom(m_VariablesNumber, m_VariablesNumber, dis);
                 calculateFittness(j);
             }
         }
@@ -332,7 +331,7 @@ namespace HPSO
             Matrix velocity = (Matrix)all_velocity[particalIndex].Clone();
             // float.MinValue marks a column whose position is already taken. The roulette loop
             // skips any cell that holds it.
-            Vector RemoveVector = new DenseVector(m_VariablesNumber, float.MinValue);
+            Vector RemoveVector = DenseVector.Create(m_VariablesNumber, float.MinValue);
             //loop through random solution and dependent on how 
             //high probability the new solution has gotten. 
             for (int jj = 0; jj < m_VariablesNumber; jj++)
@@ -342,7 +341,7 @@ namespace HPSO
                 // Rows are visited in a random order, so no row always gets first pick of the
                 // positions.
                 int row = randomSolution[jj];
-                randomNumber = (float)(float)SystemRandomExtensions.NextDecimal(R);
+                randomNumber = (float)(float)RandomExtensions.NextDecimal(R);
                 //this is for loop that create a roulette wheel
                 for (int i = 0; i < m_VariablesNumber; i++)
                 {

@@ -47,7 +47,7 @@ namespace HPSO
         m_degree = null;
         private long?
         m_bestSystemFitness = null;
-        private MathNet.Numerics.Random.AbstractRandomNumberGenerator R = new MersenneTwister();
+        private MathNet.Numerics.Random.RandomSource R = new MersenneTwister();
 
         private int? m_ParticleSize = null;
         private int? functionCounter = null;
@@ -196,7 +196,7 @@ namespace HPSO
         {
 
             // One-hot permutation matrix: row i has a single 1 in column result[i].
-            Matrix m_particalMatrix = new DenseMatrix(m_VariablesNumber, m_VariablesNumber, 0);
+            Matrix m_particalMatrix = DenseMatrix.Create(m_VariablesNumber, m_VariablesNumber, 0);
             for (int i = 0; i < m_VariablesNumber; i++)
             {
                 m_particalMatrix[i, result[i]] = 1;
@@ -343,7 +343,7 @@ namespace HPSO
                 all_bestfitness[i] = int.MaxValue;
              
                 all_velocity[i] = new DenseMatrix(m_VariablesNumber);
-                all_velocity[i] = (Matrix)all_velocity[i].Random(m_VariablesNumber, m_VariablesNumber, C);
+                all_velocity[i] = DenseMatrix.CreateRandom(m_VariablesNumber, m_VariablesNumber, C);
 
                 calculateFittness(i);
 
@@ -506,7 +506,7 @@ namespace HPSO
             float random1;
 
             Matrix particleVelocity = (Matrix)all_velocity[particalIndex].Clone();// For refrance purpose.
-            Vector infinite = new DenseVector(m_VariablesNumber, float.MinValue);// For refrance purpose.
+            Vector infinite = DenseVector.Create(m_VariablesNumber, float.MinValue);// For refrance purpose.
 
             for (int i = 0; i < m_VariablesNumber; i++)
             {

@@ -28,7 +28,7 @@ namespace HPSO
 
        #endregion
           #region ParticlRegion
-          private AbstractRandomNumberGenerator R = new MathNet.Numerics.Random.MersenneTwister();
+          private RandomSource R = new MathNet.Numerics.Random.MersenneTwister();
           private BackgroundWorker backgroundWorker;
 
 
@@ -141,7 +141,7 @@ namespace HPSO
           /// </summary>
           public Matrix ConverttoMatrix(int[] result)
           {
-              Matrix X = new DenseMatrix(m_VariablesNumber, m_VariablesNumber,0.0f);
+              Matrix X = DenseMatrix.Create(m_VariablesNumber, m_VariablesNumber,0);
               for (int i = 0; i < m_VariablesNumber;i++ )
               {
                   X[i, result[i]] = 1;
@@ -274,7 +274,7 @@ namespace HPSO
                   all_velocity[i] = new DenseMatrix(m_VariablesNumber);
                   // Initial velocities are drawn from a standard Cauchy distribution, which is
                   // heavy-tailed, so a few cells start with very large values.
-                  all_velocity[i] = (Matrix)all_velocity[i].Random(m_VariablesNumber, m_VariablesNumber, cauch);
+                  all_velocity[i] = DenseMatrix.CreateRandom(m_VariablesNumber, m_VariablesNumber, cauch);
 
                   calculateFittness(i);
               }
@@ -429,7 +429,7 @@ namespace HPSO
               Matrix swarmVelocity = (Matrix)all_velocity[particalIndex].Clone();
               // Marker vector for used columns. Entries equal to float.MinValue are left out of
               // the roulette in the loop below.
-              Vector vect = new DenseVector(m_VariablesNumber, float.MinValue);
+              Vector vect = DenseVector.Create(m_VariablesNumber, float.MinValue);
 
 
 
