@@ -442,14 +442,14 @@ namespace HPSO
             if (!hasSubDirectory)
                 directoryFolder = directoryFolder.CreateSubdirectory(directoryName);
             else
-                directoryFolder = new DirectoryInfo(DirectoryName + "\\" + directoryName);
-            string[] parseName = m_FileNameRead.Split('\\');
+                directoryFolder = new DirectoryInfo(Path.Combine(DirectoryName, directoryName));
+            string[] parseName = m_FileNameRead.Split('\\', '/');
             string ProducedFilename = "";
             // The GUID prefix gives each run its own file, so repeated runs on the same input
             // don't overwrite each other.
             ProducedFilename += Guid.NewGuid().ToString();
             ProducedFilename += parseName[parseName.Length - 1];
-            StreamWriter sw = new StreamWriter(directoryFolder.FullName + "\\" + ProducedFilename);
+            StreamWriter sw = new StreamWriter(Path.Combine(directoryFolder.FullName, ProducedFilename));
             sw.WriteLine(string.Format("Swarm Size {0}", this.m_ParticleSize));
             sw.WriteLine("BestResultResult");
             for (int i = 0; i < m_VariablesNumber; i++)

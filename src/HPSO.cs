@@ -761,9 +761,9 @@ namespace HPSO
             }
 
             else
-                dir = new DirectoryInfo(DirectoryName + "\\" + subdirectory);
+                dir = new DirectoryInfo(Path.Combine(DirectoryName, subdirectory));
 
-            string[] name = m_FileNameRead.Split('\\');
+            string[] name = m_FileNameRead.Split('\\', '/');
             string resultFilename = ""; ;
 
             // A GUID prefix gives every run its own output file, so repeated runs on the same
@@ -771,7 +771,7 @@ namespace HPSO
             resultFilename += Guid.NewGuid().ToString();
             resultFilename += name[name.Length - 1];
             
-            StreamWriter stream = new StreamWriter(dir.FullName + "\\" + resultFilename);
+            StreamWriter stream = new StreamWriter(Path.Combine(dir.FullName, resultFilename));
 
             stream.WriteLine(string.Format("Swarm Size {0}", m_ParticleSize));
             stream.WriteLine("BestResultResult");

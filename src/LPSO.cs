@@ -535,13 +535,13 @@ namespace HPSO
               }
               else
               {
-                  dir = new DirectoryInfo(DirectoryName + "\\" + type);
+                  dir = new DirectoryInfo(Path.Combine(DirectoryName, type));
               }
-              string[] tokens = m_FileNameRead.Split('\\');
+              string[] tokens = m_FileNameRead.Split('\\', '/');
               string fileName = "";
               fileName += Guid.NewGuid();
               fileName += tokens[tokens.Length - 1];
-              StreamWriter fs = new StreamWriter(dir.FullName + "\\" + fileName);
+              StreamWriter fs = new StreamWriter(Path.Combine(dir.FullName, fileName));
 
               fs.WriteLine(String.Format("Swarm Size {0}", m_size));
 
