@@ -190,7 +190,6 @@ namespace HPSO
             iteration = 0;
             stopwatch_0.Start();
             buildSystem();
-            intializeSwarms();
             // The search always runs a fixed 40000 rounds. There is no stop on convergence.
             while (iteration < 40000)
             {
@@ -240,7 +239,7 @@ namespace HPSO
             calc = Total_Evaluate_For_ThreadLocal(all_swarm[particalIndex]);
             if (calc < this.all_bestfitness[particalIndex])
             {
-                this.all_best[particalIndex] = this.all_swarm[particalIndex];
+                this.all_best[particalIndex] = (int[])this.all_swarm[particalIndex].Clone();
                 this.all_bestfitness[particalIndex] = calc;
                 if (calc < this.m_bestSystemFitness)
                 {
@@ -374,7 +373,7 @@ namespace HPSO
                     {
                         index += ((retullelwheel)velocites[i]).probability;
                         //here is new solution produces
-                        if (index >= randomNumber)
+                        if (index >= randomNumber || i == velocites.Count - 1)
                         {
                             all_swarm[particalIndex][row] = ((retullelwheel)velocites[i]).index;
                             // Blanks out the chosen column so later rows can't pick the same

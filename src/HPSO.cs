@@ -260,7 +260,6 @@ namespace HPSO
             stopwatch_intializeSystem.Start();
             stopwatch_totalRun.Start();
             buildSystem();
-            intializeSwarms();
             setTempreture();
             stopwatch_intializeSystem.Stop();
             intializeSystem=stopwatch_intializeSystem.ElapsedTicks;
@@ -360,11 +359,11 @@ namespace HPSO
         {
             functionCounter++;
             long fittness = Total_Evaluate_For_ThreadLocal(all_swarm[particalIndex]);
-            // all_best stores the same array reference as all_swarm, not a copy, so later changes
-            // to the position also change the stored best.
+            // all_best stores a copy of the position, because reCalculate later rewrites all_swarm
+            // in place.
             if (fittness < all_bestfitness[particalIndex])
             {
-                all_best[particalIndex] = all_swarm[particalIndex];
+                all_best[particalIndex] = (int[])all_swarm[particalIndex].Clone();
                 all_bestfitness[particalIndex] = fittness;
                 if (fittness < m_bestSystemFitness)
                 {
@@ -548,9 +547,9 @@ namespace HPSO
                     for (int p = 0; p < ArrayWheels.Count; p++)
                     {
                         SumMatrix += ((retullelwheel)ArrayWheels[p]).probability;
-                        // Float rounding can leave the running sum just below random1. In that
-                        // case no column is chosen, and that row keeps its previous location.
-                        if (SumMatrix >= random1)
+                        // Float rounding can leave the running sum just below random1, so the
+                        // last slot takes the draw when no earlier one did.
+                        if (SumMatrix >= random1 || p == ArrayWheels.Count - 1)
                         {
                             all_swarm[particalIndex][Randomindex] = ((retullelwheel)ArrayWheels[p]).index;
                             particleVelocity.SetColumn(((retullelwheel)ArrayWheels[p]).index, infinite);

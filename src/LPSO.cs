@@ -202,7 +202,6 @@ namespace HPSO
               iteration = 0;
               stop_watch.Start();
               buildSystem();
-              intializeSwarms();
               while (iteration < 40000)
               {
                   run();
@@ -472,9 +471,8 @@ namespace HPSO
                       {
                           probability = probability + ((retullelwheel)list[s]).probability;
                           // The first entry whose running sum reaches randProb wins. Rounding can
-                          // leave the total just below 1, in which case no column is picked for
-                          // this row.
-                          if (probability >= randProb)
+                          // leave the total just below randProb, so the last entry then wins.
+                          if (probability >= randProb || s == list.Count - 1)
                           {
                               all_swarm[particalIndex][indexRow] = ((retullelwheel)list[s]).index;
                               swarmVelocity.SetColumn(((retullelwheel)list[s]).index, vect);
