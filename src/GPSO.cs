@@ -45,6 +45,7 @@ namespace HPSO
 
         private TimeSpan Runtime = new TimeSpan();
         private Stopwatch stopwatch_0 = new Stopwatch();
+        private readonly object m_Lock = new object();
 
         public GPSO(string directoryName, string filename, BackgroundWorker bw)
         {
@@ -234,24 +235,30 @@ namespace HPSO
         private void calculateFittness(int particalIndex)
         {
             // Counts every cost evaluation, including the ones made during initialization.
-            functionCounter++;
+            lock (m_Lock)
+                functionCounter++;
             long calc;
             calc = Total_Evaluate_For_ThreadLocal(all_swarm[particalIndex]);
             if (calc < this.all_bestfitness[particalIndex])
             {
                 this.all_best[particalIndex] = (int[])this.all_swarm[particalIndex].Clone();
                 this.all_bestfitness[particalIndex] = calc;
-                if (calc < this.m_bestSystemFitness)
+                // Particles run in parallel, so the system best and its history lists are
+                // updated under a lock.
+                lock (m_Lock)
                 {
+                    if (calc < this.m_bestSystemFitness)
+                    {
 
-                    this.m_bestSystemFitness = calc;
-                    this.bestSystemfittness.Add(calc);
-                    this.iterationNumber.Add(iteration);
-                    System_functionCounter.Add(this.functionCounter.Value);
-                    // Records every improvement of the system best together with the round number
-                    // and the evaluation count, for the summary report.
-                    System_myBestResult.Add(this.all_best[particalIndex]);
-                    this.systemBestResult = this.all_best[particalIndex];
+                        this.m_bestSystemFitness = calc;
+                        this.bestSystemfittness.Add(calc);
+                        this.iterationNumber.Add(iteration);
+                        System_functionCounter.Add(this.functionCounter.Value);
+                        // Records every improvement of the system best together with the round number
+                        // and the evaluation count, for the summary report.
+                        System_myBestResult.Add(this.all_best[particalIndex]);
+                        this.systemBestResult = this.all_best[particalIndex];
+                    }
                 }
             }
             all_fitness[particalIndex] = calc;

@@ -51,6 +51,7 @@ namespace HPSO
 
         private int? m_ParticleSize = null;
         private int? functionCounter = null;
+        private readonly object m_Lock = new object();
 
 
 
@@ -353,11 +354,12 @@ namespace HPSO
 
         /// <summary>
         /// Called from inside Parallel.For, so the shared counter, the system best and the history
-        /// lists are updated from several threads without a lock.
+        /// lists are updated under a lock.
         /// </summary>
         private void calculateFittness(int particalIndex)
         {
-            functionCounter++;
+            lock (m_Lock)
+                functionCounter++;
             long fittness = Total_Evaluate_For_ThreadLocal(all_swarm[particalIndex]);
             // all_best stores a copy of the position, because reCalculate later rewrites all_swarm
             // in place.
@@ -365,17 +367,20 @@ namespace HPSO
             {
                 all_best[particalIndex] = (int[])all_swarm[particalIndex].Clone();
                 all_bestfitness[particalIndex] = fittness;
-                if (fittness < m_bestSystemFitness)
+                lock (m_Lock)
                 {
+                    if (fittness < m_bestSystemFitness)
+                    {
 
 
-                    m_bestSystemFitness = fittness;
-                    bestSystemfittness.Add(fittness);
-                    iterationNumber.Add(iteration);
-                    System_functionCounter.Add(functionCounter.Value);
-                    System_myBestResult.Add(all_best[particalIndex]);
-                    systemBestResult = all_best[particalIndex];
+                        m_bestSystemFitness = fittness;
+                        bestSystemfittness.Add(fittness);
+                        iterationNumber.Add(iteration);
+                        System_functionCounter.Add(functionCounter.Value);
+                        System_myBestResult.Add(all_best[particalIndex]);
+                        systemBestResult = all_best[particalIndex];
 
+                    }
                 }
             }
             all_fitness[particalIndex] = fittness;

@@ -214,6 +214,7 @@ namespace HPSO
           }
           private TimeSpan Runtime = new TimeSpan();
           private Stopwatch stop_watch = new Stopwatch();
+          private readonly object m_Lock = new object();
 
           /// <summary>
           /// Reads the settings first, because the arrays are sized from the PSO swarm-size setting
@@ -285,7 +286,8 @@ namespace HPSO
           /// </summary>
           private void calculateFittness(int particalIndex)
           {
-              functionCounter = functionCounter + 1;
+              lock (m_Lock)
+                  functionCounter = functionCounter + 1;
               long particalFittness = Total_Evaluate_For_ThreadLocal(all_swarm[particalIndex]);
               if (particalFittness < all_bestfitness[particalIndex])
               {
@@ -293,15 +295,20 @@ namespace HPSO
                   // copy, the stored personal best would change along with the current position.
                   all_best[particalIndex] = (int[])all_swarm[particalIndex].Clone();
                   all_bestfitness[particalIndex] = particalFittness;
-                  if (particalFittness < m_bestSystemFitness)
+                  // Particles run in parallel, so the global best and its lists are updated
+                  // under a lock.
+                  lock (m_Lock)
                   {
-                      m_bestSystemFitness = particalFittness;
-                      bestSystemfittness.Add(particalFittness);
-                      iterationNumber.Add(iteration);
-                      System_functionCounter.Add(functionCounter.Value);
-                      System_myBestResult.Add(all_best[particalIndex]);
-                      systemBestResult = all_best[particalIndex];
+                      if (particalFittness < m_bestSystemFitness)
+                      {
+                          m_bestSystemFitness = particalFittness;
+                          bestSystemfittness.Add(particalFittness);
+                          iterationNumber.Add(iteration);
+                          System_functionCounter.Add(functionCounter.Value);
+                          System_myBestResult.Add(all_best[particalIndex]);
+                          systemBestResult = all_best[particalIndex];
 
+                      }
                   }
               }
               all_fitness[particalIndex] = particalFittness;
