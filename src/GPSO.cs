@@ -455,7 +455,7 @@ namespace HPSO
             // don't overwrite each other.
             ProducedFilename += Guid.NewGuid().ToString();
             ProducedFilename += parseName[parseName.Length - 1];
-            StreamWriter sw = new StreamWriter(Path.Combine(directoryFolder.FullName, ProducedFilename));
+            using StreamWriter sw = new StreamWriter(Path.Combine(directoryFolder.FullName, ProducedFilename));
             sw.WriteLine(string.Format("Swarm Size {0}", this.m_ParticleSize));
             sw.WriteLine("BestResultResult");
             for (int i = 0; i < m_VariablesNumber; i++)

@@ -775,7 +775,7 @@ namespace HPSO
             resultFilename += Guid.NewGuid().ToString();
             resultFilename += name[name.Length - 1];
             
-            StreamWriter stream = new StreamWriter(Path.Combine(dir.FullName, resultFilename));
+            using StreamWriter stream = new StreamWriter(Path.Combine(dir.FullName, resultFilename));
 
             stream.WriteLine(string.Format("Swarm Size {0}", m_ParticleSize));
             stream.WriteLine("BestResultResult");

@@ -546,7 +546,7 @@ namespace HPSO
               string fileName = "";
               fileName += Guid.NewGuid();
               fileName += tokens[tokens.Length - 1];
-              StreamWriter fs = new StreamWriter(Path.Combine(dir.FullName, fileName));
+              using StreamWriter fs = new StreamWriter(Path.Combine(dir.FullName, fileName));
 
               fs.WriteLine(String.Format("Swarm Size {0}", m_size));
 
