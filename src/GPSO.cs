@@ -213,9 +213,9 @@ namespace HPSO
         private void intializeSwarms()
         {
             IContinuousDistribution dis = new Cauchy();
-            // Starts at int.MaxValue, so the first evaluated cost below it becomes the system best
-            // and is recorded in the history.
-            m_bestSystemFitness = int.MaxValue;
+            // Starts at long.MaxValue, so the first evaluated cost becomes the system best and is
+            // recorded in the history.
+            m_bestSystemFitness = long.MaxValue;
             this.iterationNumber = new List<int>();
             this.bestSystemfittness = new List<long>();
             for (int j = 0; j < m_size; j++)
@@ -225,7 +225,7 @@ namespace HPSO
                 all_best[j] = result;
                 // Sentinel value, so the first fitness evaluation of each particle can set its
                 // personal best.
-                all_bestfitness[j] = int.MaxValue;
+                all_bestfitness[j] = long.MaxValue;
                 all_velocity[j] = new DenseMatrix(m_VariablesNumber);
                 all_velocity[j] = DenseMatrix.CreateRandom(m_VariablesNumber, m_VariablesNumber, dis);
                 calculateFittness(j);
@@ -469,7 +469,7 @@ namespace HPSO
             {
                 // The product of the evaluation count and the round number at which that
                 // improvement was found.
-                sumFunction = System_functionCounter[i] * iterationNumber[i];
+                sumFunction = (long)System_functionCounter[i] * iterationNumber[i];
                 sw.WriteLine(iterationNumber[i] + "\t" + bestSystemfittness[i] + "\t" + System_functionCounter[i] + "\t" + sumFunction);
                 sw.WriteLine("Result");
                 for (int j = 0; j < this.m_VariablesNumber; j++)

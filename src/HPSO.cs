@@ -245,7 +245,7 @@ namespace HPSO
             {
                 for (int j = 0; j < m_VariablesNumber; j++)
                 {
-                    sum = sum + m_A[i][j] * m_B[result[i]][result[j]];
+                    sum = sum + (long)m_A[i][j] * m_B[result[i]][result[j]];
 
                 }
 
@@ -331,7 +331,7 @@ namespace HPSO
         private void intializeSwarms()
         {
             Cauchy C = new Cauchy();
-            m_bestSystemFitness = int.MaxValue;
+            m_bestSystemFitness = long.MaxValue;
             iterationNumber = new List<int>();
             bestSystemfittness = new List<long>();
             for (int i = 0; i < m_ParticleSize; i++)
@@ -340,7 +340,7 @@ namespace HPSO
                 all_swarm[i] = particle;
                 all_best[i] = particle;
 
-                all_bestfitness[i] = int.MaxValue;
+                all_bestfitness[i] = long.MaxValue;
              
                 all_velocity[i] = new DenseMatrix(m_VariablesNumber);
                 all_velocity[i] = DenseMatrix.CreateRandom(m_VariablesNumber, m_VariablesNumber, C);
@@ -675,10 +675,10 @@ namespace HPSO
             int[] rand2 = GenerateRandomSolution();
 
             int i = 0, j = 0;
-            int tempDiffrence = 0;
+            long tempDiffrence = 0;
             int rand1Index = 0,
                 rand2Index = 0;
-            int difference = int.MaxValue;
+            long difference = int.MaxValue;
 
 
             for (int z = 0; z < m_VariablesNumber; z++)
@@ -710,21 +710,21 @@ namespace HPSO
         /// <summary>
         /// Cost change from swapping the locations of facilities index1 and index2, computed in
         /// O(n) instead of a full O(n^2) re-evaluation. It is negative when the swap lowers the
-        /// cost. The long value is cast to int on return.
+        /// cost.
         /// </summary>
-        private int calculateDiffrence(int[] currentposition, int index1, int index2)
+        private long calculateDiffrence(int[] currentposition, int index1, int index2)
         {
             long calralation =
-                (m_A[index1][index1] - m_A[index2][index2]) * (m_B[currentposition[index2]][currentposition[index2]] - m_B[currentposition[index1]][currentposition[index1]]) +
-                  (m_A[index1][index2] - m_A[index2][index1]) * (m_B[currentposition[index2]][currentposition[index1]] - m_B[currentposition[index1]][currentposition[index2]]);
+                (long)(m_A[index1][index1] - m_A[index2][index2]) * (m_B[currentposition[index2]][currentposition[index2]] - m_B[currentposition[index1]][currentposition[index1]]) +
+                  (long)(m_A[index1][index2] - m_A[index2][index1]) * (m_B[currentposition[index2]][currentposition[index1]] - m_B[currentposition[index1]][currentposition[index2]]);
             for (int i = 0; i < m_VariablesNumber; i++)
             {
                 if (i != index2 && i != index1)
-                    calralation += (m_A[i][index1] - m_A[i][index2]) * (m_B[currentposition[i]][currentposition[index2]] - m_B[currentposition[i]][currentposition[index1]]) +
-                                    (m_A[index1][i] - m_A[index2][i]) * (m_B[currentposition[index2]][currentposition[i]] - m_B[currentposition[index1]][currentposition[i]]);
+                    calralation += (long)(m_A[i][index1] - m_A[i][index2]) * (m_B[currentposition[i]][currentposition[index2]] - m_B[currentposition[i]][currentposition[index1]]) +
+                                    (long)(m_A[index1][i] - m_A[index2][i]) * (m_B[currentposition[index2]][currentposition[i]] - m_B[currentposition[index1]][currentposition[i]]);
 
             }
-            return (int)calralation;
+            return calralation;
         }
 
 
@@ -790,7 +790,7 @@ namespace HPSO
             {
                 // Multiplies the evaluation count at a new best by its iteration number, as
                 // written to the summary.
-                totalFitnessevaluation = (long)(System_functionCounter[i] * iterationNumber[i]);
+                totalFitnessevaluation = (long)System_functionCounter[i] * iterationNumber[i];
                 stream.WriteLine(iterationNumber[i] + "\t" + bestSystemfittness[i] + "\t" + System_functionCounter[i] + "\t" + totalFitnessevaluation);
                 stream.WriteLine("Result");
                 for (int j = 0; j < m_VariablesNumber; j++)

@@ -257,9 +257,8 @@ namespace HPSO
           private void intializeSwarms()
           {
               IContinuousDistribution cauch = new Cauchy();
-              // Baseline for the global best. A problem whose costs all exceed int.MaxValue would
-              // never record a global best, and systemBestResult would stay null.
-              m_bestSystemFitness = 2147483647;
+              // Baseline for the global best, above any cost, so the first evaluation records one.
+              m_bestSystemFitness = long.MaxValue;
               iterationNumber = new List<int>();
               bestSystemfittness = new List<long>();
 
@@ -268,9 +267,9 @@ namespace HPSO
                   int[] result = GenerateRandomSolution();
                   all_swarm[i] = result;
                   all_best[i] = result;
-                  // Starts each personal best at int.MaxValue so the first evaluation always
-                  // counts as an improvement, as long as its cost is below that value.
-                  all_bestfitness[i] = 2147483647;
+                  // Starts each personal best at long.MaxValue so the first evaluation always
+                  // counts as an improvement.
+                  all_bestfitness[i] = long.MaxValue;
                   all_velocity[i] = new DenseMatrix(m_VariablesNumber);
                   // Initial velocities are drawn from a standard Cauchy distribution, which is
                   // heavy-tailed, so a few cells start with very large values.
@@ -561,7 +560,7 @@ namespace HPSO
               {
                   // The product of the evaluation count and the iteration number at the moment of
                   // each global improvement.
-                  sumOfFuntions = System_functionCounter[i] * iterationNumber[i];
+                  sumOfFuntions = (long)System_functionCounter[i] * iterationNumber[i];
                   fs.WriteLine(iterationNumber[i] + "\t" + bestSystemfittness[i] + "\t" + System_functionCounter[i] + "\t" + sumOfFuntions);
                   fs.WriteLine("Result");
                   for (int j = 0; j < m_VariablesNumber; j++)

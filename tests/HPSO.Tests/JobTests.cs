@@ -52,19 +52,27 @@ namespace HPSO.Tests
         }
 
         [Theory]
-        [InlineData("GPSO", "GPSO", 20)]
-        [InlineData("LPSO", "LPSO", 20)]
-        [InlineData("HPSO", "HPSO", 13)]
-        [InlineData("HPSO singlelocalsearch", "HPSOSingleLocalSearch", 13)]
-        [InlineData("HPSO velocity", "HPSOBiasdTerm", 13)]
-        [InlineData("HPSO singlelocalsearch velocity", "HPSOSingleLocalSearchBiasdTerm", 13)]
-        public void JobWritesATrueReportOfTheOptimum(string command, string subFolder, int swarmSize)
+        [InlineData("GPSO", "GPSO", 20, 1)]
+        [InlineData("LPSO", "LPSO", 20, 1)]
+        [InlineData("HPSO", "HPSO", 13, 1)]
+        [InlineData("HPSO singlelocalsearch", "HPSOSingleLocalSearch", 13, 1)]
+        [InlineData("HPSO velocity", "HPSOBiasdTerm", 13, 1)]
+        [InlineData("HPSO singlelocalsearch velocity", "HPSOSingleLocalSearchBiasdTerm", 13, 1)]
+        // Every entry times 100000 puts all costs above int.MaxValue; the optimum is 130 * 10^10.
+        [InlineData("GPSO", "GPSO", 20, 100000)]
+        [InlineData("LPSO", "LPSO", 20, 100000)]
+        [InlineData("HPSO", "HPSO", 13, 100000)]
+        public void JobWritesATrueReportOfTheOptimum(string command, string subFolder, int swarmSize, long scale)
         {
             string output = NewOutputFolder();
+            string problem = scale == 1 ? Example : output + "example.dat";
             string[] words = command.Split(' ');
             try
             {
-                Assert.Equal(0, Run(new[] { words[0], Example, output }.Concat(words.Skip(1)).ToArray()));
+                if (scale != 1)
+                    File.WriteAllText(problem, string.Join(" ", File.ReadAllText(Example).Split((char[])null, StringSplitOptions.RemoveEmptyEntries)
+                        .Select((word, i) => i == 0 ? word : (long.Parse(word) * scale).ToString())));
+                Assert.Equal(0, Run(new[] { words[0], problem, output }.Concat(words.Skip(1)).ToArray()));
                 string report = Assert.Single(Directory.GetFiles(output, "*", SearchOption.AllDirectories));
                 Assert.Equal(Path.Combine(output, subFolder), Path.GetDirectoryName(report));
                 Assert.EndsWith("example.dat", report);
@@ -73,7 +81,7 @@ namespace HPSO.Tests
                 Assert.Equal("Swarm Size " + swarmSize, lines[0]);
                 Assert.Equal("BestResultResult", lines[1]);
                 Assert.Equal("Summary", lines[3]);
-                Func<int[], long> cost = Evaluator(words[0], Example);
+                Func<int[], long> cost = Evaluator(words[0], problem);
                 long last = -1;
                 int i = 4;
                 for (; i + 1 < lines.Length && lines[i + 1] == "Result"; i += 3)
@@ -84,13 +92,15 @@ namespace HPSO.Tests
                     Assert.Equal(last, cost(result));
                 }
                 Assert.True(i > 4, "the Summary holds no row");
-                Assert.Equal(Optimum, last);
+                Assert.Equal(Optimum * scale * scale, last);
                 Assert.Equal(last, cost(lines[2].Select(c => c - '0').ToArray()));
             }
             finally
             {
                 if (Directory.Exists(output))
                     Directory.Delete(output, true);
+                if (scale != 1)
+                    File.Delete(problem);
             }
         }
 
