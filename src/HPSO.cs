@@ -576,9 +576,9 @@ namespace HPSO
         {
 
             int index = -1;
-            // Only the first size-minus-degree indices are visited as parents. Every index that
-            // has children falls below this bound.
-            for (int i = 0; i < m_ParticleSize - m_degree; i++)
+            // Each parent has a full block of m_degree children, so the parents are the first
+            // (size - 1) / degree indices.
+            for (int i = 0; i < (m_ParticleSize - 1) / m_degree; i++)
             {
                 int[] children = getChildren(i);
                 long bestFitness = long.MaxValue;
@@ -590,11 +590,9 @@ namespace HPSO
                         bestFitness = all_bestfitness[children[j]];
                     }
                 }
-                // When a parent's personal best is lower than its best child's, the two particles
-                // swap, which moves the lower cost toward the child. The comparison direction and
-                // the index carried over from earlier parents both come straight from the code as
-                // written.
-                if (all_bestfitness[i] < all_bestfitness[index])
+                // When the best child's personal best is lower than its parent's, the two particles
+                // swap, which moves the lower cost up toward the root.
+                if (all_bestfitness[index] < all_bestfitness[i])
                 {
                     swapParticals(i, index);
                 }

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Xunit;
 
 namespace HPSO.Tests
@@ -130,6 +131,24 @@ namespace HPSO.Tests
             {
                 File.Delete(file);
             }
+        }
+
+        [Fact]
+        public void HierarchyMovesOnlyABetterChildUp()
+        {
+            // The tree of the settings, height 2 and degree 3: root 0, then 1-3, then leaves 4-12.
+            HSPO hspo = new HSPO(null, Example, null, false, false);
+            FieldInfo Field(string name) => typeof(HSPO).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+            Field("m_ParticleSize").SetValue(hspo, 13);
+            Field("m_degree").SetValue(hspo, 3);
+            foreach (string name in new[] { "all_particalParentIndex", "all_best", "all_swarm", "all_velocity", "all_fitness" })
+                Field(name).SetValue(hspo, Array.CreateInstance(Field(name).FieldType.GetElementType(), 13));
+            // Each parent's best is lower than its children's, except leaf 12, which beats its parent 3.
+            long[] best = Enumerable.Range(0, 13).Select(i => i == 12 ? -1L : i).ToArray();
+            Field("all_bestfitness").SetValue(hspo, best);
+            typeof(HSPO).GetMethod("intializeheirarchy", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(hspo, null);
+            typeof(HSPO).GetMethod("reArrangeBreadthFirst", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(hspo, null);
+            Assert.Equal(new long[] { 0, 1, 2, -1, 4, 5, 6, 7, 8, 9, 10, 11, 3 }, best);
         }
     }
 }
