@@ -357,17 +357,17 @@ namespace HPSO
                         abc = velocity[row, i];
                         ////logsig
                         abc = 1 / (1 + Math.Exp(-abc));
-                        velocites.Add(new retullelwheel(i, (float)abc));
+                        velocites.Add(new RouletteWheel(i, (float)abc));
                     }
                 }
                 for (int i = 0; i < velocites.Count; i++)
                 {
-                    sum += ((retullelwheel)velocites[i]).velocity;
+                    sum += ((RouletteWheel)velocites[i]).velocity;
                 }
 
                 for (int i = 0; i < velocites.Count; i++)
                 {
-                    ((retullelwheel)velocites[i]).probability = ((retullelwheel)velocites[i]).velocity / sum;
+                    ((RouletteWheel)velocites[i]).probability = ((RouletteWheel)velocites[i]).velocity / sum;
                 }
                 
                 //sorts the solution
@@ -378,22 +378,22 @@ namespace HPSO
                 {
                     for (int i = 0; i < velocites.Count; i++)
                     {
-                        index += ((retullelwheel)velocites[i]).probability;
+                        index += ((RouletteWheel)velocites[i]).probability;
                         //here is new solution produces
                         if (index >= randomNumber || i == velocites.Count - 1)
                         {
-                            all_swarm[particalIndex][row] = ((retullelwheel)velocites[i]).index;
+                            all_swarm[particalIndex][row] = ((RouletteWheel)velocites[i]).index;
                             // Blanks out the chosen column so later rows can't pick the same
                             // position. This keeps the particle a permutation.
-                            velocity.SetColumn(((retullelwheel)velocites[i]).index, RemoveVector);
+                            velocity.SetColumn(((RouletteWheel)velocites[i]).index, RemoveVector);
                             break;
                         }
                     }
                 }
                 else
                 {
-                    all_swarm[particalIndex][row] = ((retullelwheel)velocites[0]).index;
-                    velocity.SetColumn(((retullelwheel)velocites[0]).index, RemoveVector);
+                    all_swarm[particalIndex][row] = ((RouletteWheel)velocites[0]).index;
+                    velocity.SetColumn(((RouletteWheel)velocites[0]).index, RemoveVector);
                     // With only one candidate left this is the last free position, so the loop
                     // ends here.
                     break;

@@ -528,18 +528,18 @@ namespace HPSO
                         // The sigmoid maps any velocity to the range (0,1). Example: a velocity of
                         // 0 gives a weight of 0.5.
                         get = 1 / (1 + Math.Exp(-get));
-                        ArrayWheels.Add(new retullelwheel(j, (float)get));
+                        ArrayWheels.Add(new RouletteWheel(j, (float)get));
                     }
 
 
                 }
                 for (int j = 0; j < ArrayWheels.Count; j++)
                 {
-                    SumAll = SumAll + ((retullelwheel)ArrayWheels[j]).velocity;
+                    SumAll = SumAll + ((RouletteWheel)ArrayWheels[j]).velocity;
                 }
                 for (int j = 0; j < ArrayWheels.Count; j++)
                 {
-                    ((retullelwheel)ArrayWheels[j]).probability = ((retullelwheel)ArrayWheels[j]).velocity / SumAll;
+                    ((RouletteWheel)ArrayWheels[j]).probability = ((RouletteWheel)ArrayWheels[j]).velocity / SumAll;
                 }
 
                 // Sorts by descending probability, so the largest slices are checked first on the
@@ -551,21 +551,21 @@ namespace HPSO
                 {
                     for (int p = 0; p < ArrayWheels.Count; p++)
                     {
-                        SumMatrix += ((retullelwheel)ArrayWheels[p]).probability;
+                        SumMatrix += ((RouletteWheel)ArrayWheels[p]).probability;
                         // Float rounding can leave the running sum just below random1, so the
                         // last slot takes the draw when no earlier one did.
                         if (SumMatrix >= random1 || p == ArrayWheels.Count - 1)
                         {
-                            all_swarm[particalIndex][Randomindex] = ((retullelwheel)ArrayWheels[p]).index;
-                            particleVelocity.SetColumn(((retullelwheel)ArrayWheels[p]).index, infinite);
+                            all_swarm[particalIndex][Randomindex] = ((RouletteWheel)ArrayWheels[p]).index;
+                            particleVelocity.SetColumn(((RouletteWheel)ArrayWheels[p]).index, infinite);
                             break;
                         }
                     }
                 }
                 else
                 {
-                    all_swarm[particalIndex][Randomindex] = ((retullelwheel)ArrayWheels[0]).index;
-                    particleVelocity.SetColumn(((retullelwheel)ArrayWheels[0]).index, infinite);
+                    all_swarm[particalIndex][Randomindex] = ((RouletteWheel)ArrayWheels[0]).index;
+                    particleVelocity.SetColumn(((RouletteWheel)ArrayWheels[0]).index, infinite);
                     return;
                 }
             }
@@ -895,11 +895,11 @@ namespace HPSO
     /// One roulette-wheel slot: a location index, its sigmoid weight, and the normalized
     /// probability. The ordering puts higher probability first.
     /// </summary>
-    public class retullelwheel : System.IComparable
+    public class RouletteWheel : System.IComparable
     {
         public int index;
         public float velocity, probability;
-        public retullelwheel(int m_index, float m_velocity)
+        public RouletteWheel(int m_index, float m_velocity)
         {
             index = m_index;
             velocity = m_velocity;
@@ -907,7 +907,7 @@ namespace HPSO
 
         public int CompareTo(object obj)
         {
-            retullelwheel a = (retullelwheel)obj;
+            RouletteWheel a = (RouletteWheel)obj;
             if (a.probability > probability)
                 return 1;
             if (a.probability < probability)

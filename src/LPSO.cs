@@ -457,39 +457,39 @@ namespace HPSO
                           // Sigmoid maps any velocity into (0, 1). For example, 0 gives 0.5 and 2
                           // gives about 0.88, so each open column keeps a positive weight.
                           p = (1 / (1 + Math.Exp(-p)));
-                          list.Add(new retullelwheel(j, (float)p));
+                          list.Add(new RouletteWheel(j, (float)p));
                       }
                   }
                   for (int s = 0; s < list.Count; s++)
                   {
-                      totalProbability = totalProbability + ((retullelwheel)list[s]).velocity;
+                      totalProbability = totalProbability + ((RouletteWheel)list[s]).velocity;
                   }
                   for (int s = 0; s < list.Count; s++)
                   {
-                      ((retullelwheel)list[s]).probability = ((retullelwheel)list[s]).velocity / totalProbability;
+                      ((RouletteWheel)list[s]).probability = ((RouletteWheel)list[s]).velocity / totalProbability;
                   }
-                  // Sorts the entries using the ordering defined by retullelwheel, which is
+                  // Sorts the entries using the ordering defined by RouletteWheel, which is
                   // applied before the weights are added up.
                   list.Sort();
                   if (list.Count > 1)
                   {
                       for (int s = 0; s < list.Count; s++)
                       {
-                          probability = probability + ((retullelwheel)list[s]).probability;
+                          probability = probability + ((RouletteWheel)list[s]).probability;
                           // The first entry whose running sum reaches randProb wins. Rounding can
                           // leave the total just below randProb, so the last entry then wins.
                           if (probability >= randProb || s == list.Count - 1)
                           {
-                              all_swarm[particalIndex][indexRow] = ((retullelwheel)list[s]).index;
-                              swarmVelocity.SetColumn(((retullelwheel)list[s]).index, vect);
+                              all_swarm[particalIndex][indexRow] = ((RouletteWheel)list[s]).index;
+                              swarmVelocity.SetColumn(((RouletteWheel)list[s]).index, vect);
                               break;
                           }
                       }
                   }
                   else
                   {
-                      all_swarm[particalIndex][indexRow] = ((retullelwheel)list[0]).index;
-                      swarmVelocity.SetColumn(((retullelwheel)list[0]).index, vect);
+                      all_swarm[particalIndex][indexRow] = ((RouletteWheel)list[0]).index;
+                      swarmVelocity.SetColumn(((RouletteWheel)list[0]).index, vect);
                       break;
                   }
               }
