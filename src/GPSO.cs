@@ -5,10 +5,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Threading.Tasks;
 using System.Diagnostics;
-using MathNet.Numerics;
 using System.Configuration;
-using System.Runtime.InteropServices;
-using System.Runtime;
 using MathNet.Numerics.Distributions;
 using MathNet.Numerics.Random;
 using MathNet.Numerics.LinearAlgebra.Single;
@@ -39,7 +36,7 @@ namespace HPSO
         private int m_VariablesNumber;
         private long[][] m_B, m_A;
         private Matrix m_MatrixB, m_MatrixA;
-        private MathNet.Numerics.Random.RandomSource R = new MathNet.Numerics.Random.MersenneTwister();
+        private RandomSource R = new MersenneTwister();
         private int iteration;
         #endregion
 
@@ -63,8 +60,8 @@ namespace HPSO
             m_Cof2 = float.Parse(ConfigurationManager.AppSettings.Get("cof2"));
             m_Inertia = float.Parse(ConfigurationManager.AppSettings.Get("FirstInertia"));
             // These values are parsed as integers, so the settings must hold whole numbers.
-            m_MaxVelocity = (float)int.Parse(ConfigurationManager.AppSettings.Get("FirstMaxVelocity"));
-            m_MinVelocity = (float)int.Parse(ConfigurationManager.AppSettings.Get("FirstMinVelocity"));
+            m_MaxVelocity = int.Parse(ConfigurationManager.AppSettings.Get("FirstMaxVelocity"));
+            m_MinVelocity = int.Parse(ConfigurationManager.AppSettings.Get("FirstMinVelocity"));
             // Set to true only when the setting is exactly "0".
             isIncrease = ConfigurationManager.AppSettings.Get("FirstIsIncrease") == "0";
             //PSO arrays
@@ -108,7 +105,6 @@ namespace HPSO
             int index = 1;
             m_B = new long[m_VariablesNumber][];
             m_A = new long[m_VariablesNumber][];
-            long count1 = 0, count2 = 0;
             m_MatrixA = new DenseMatrix(m_VariablesNumber);
             m_MatrixB = new DenseMatrix(m_VariablesNumber);
             for (int i = 0; i < m_VariablesNumber; i++)
@@ -117,7 +113,6 @@ namespace HPSO
                 for (int j = 0; j < m_VariablesNumber; j++)
                 {
                     m_A[i][j] = long.Parse(m_Lines[index]);
-                    count1 += m_A[i][j];
                     index++;
                 }
             }
@@ -127,7 +122,6 @@ namespace HPSO
                 for (int j = 0; j < m_VariablesNumber; j++)
                 {
                     m_B[i][j] = long.Parse(m_Lines[index]);
-                    count2 += m_B[i][j];
                     index++;
                 }
             }
@@ -226,7 +220,6 @@ namespace HPSO
                 // Sentinel value, so the first fitness evaluation of each particle can set its
                 // personal best.
                 all_bestfitness[j] = long.MaxValue;
-                all_velocity[j] = new DenseMatrix(m_VariablesNumber);
                 all_velocity[j] = DenseMatrix.CreateRandom(m_VariablesNumber, m_VariablesNumber, dis);
                 calculateFittness(j);
             }
@@ -237,8 +230,7 @@ namespace HPSO
             // Counts every cost evaluation, including the ones made during initialization.
             lock (m_Lock)
                 functionCounter++;
-            long calc;
-            calc = Total_Evaluate_For_ThreadLocal(all_swarm[particalIndex]);
+            long calc = Total_Evaluate_For_ThreadLocal(all_swarm[particalIndex]);
             if (calc < this.all_bestfitness[particalIndex])
             {
                 this.all_best[particalIndex] = (int[])this.all_swarm[particalIndex].Clone();
@@ -295,10 +287,10 @@ namespace HPSO
         private void calculateVelocity(int particalIndex)
         {
             //create new velocity array for this particle
-            float R1 = (float)R.NextDouble(), R2 = (float)R.NextDouble(), R3 = (float)R.NextDouble();
+            float R1 = (float)R.NextDouble(), R2 = (float)R.NextDouble();
             int globalIndex = returnGlobalBest();
             Matrix newVelocity = (Matrix) this.all_velocity[particalIndex].Multiply(this.m_Inertia.Value);
-            Matrix localProcess = (Matrix)this.ConverttoMatrix(all_best[particalIndex]).Subtract(this.ConverttoMatrix(all_swarm[particalIndex])); ;
+            Matrix localProcess = (Matrix)this.ConverttoMatrix(all_best[particalIndex]).Subtract(this.ConverttoMatrix(all_swarm[particalIndex]));
             localProcess = (Matrix)localProcess.Multiply(R1 * m_Cof1.Value);
             // The global term pulls toward the current position of the particle that had the
             // lowest fitness when the search was made. Ties go to the lowest index.
@@ -309,7 +301,6 @@ namespace HPSO
             newVelocity = (Matrix)newVelocity.Add(globalProcess);
             //store new Velocitu
             all_velocity[particalIndex] = clipVelocity(newVelocity);
-            all_velocity[particalIndex] = newVelocity;
         }
 
         private Matrix clipVelocity(Matrix currentVelocity)
@@ -347,7 +338,7 @@ namespace HPSO
                 // Rows are visited in a random order, so no row always gets first pick of the
                 // positions.
                 int row = randomSolution[jj];
-                randomNumber = (float)(float)RandomExtensions.NextDecimal(R);
+                randomNumber = (float)R.NextDecimal();
                 //this is for loop that create a roulette wheel
                 for (int i = 0; i < m_VariablesNumber; i++)
                 {
@@ -481,8 +472,8 @@ namespace HPSO
             }
             // Elapsed time as hh:mm:ss followed by hundredths of a second, then the total
             // milliseconds.
-            sw.Write(string.Format(string.Format("{0:00}:{1:00}:{2:00}.{3:00}", Runtime.Hours, Runtime.Minutes, Runtime.Seconds, Runtime.Milliseconds / 10)));
-            sw.Write(string.Format(string.Format("\t" + Runtime.TotalMilliseconds)));
+            sw.Write(string.Format("{0:00}:{1:00}:{2:00}.{3:00}", Runtime.Hours, Runtime.Minutes, Runtime.Seconds, Runtime.Milliseconds / 10));
+            sw.Write("\t" + Runtime.TotalMilliseconds);
             sw.WriteLine();
 
             sw.Close();

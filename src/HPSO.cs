@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Linq.Expressions;
 using System.Collections;
-using MathNet.Numerics.LinearAlgebra;
 using System.Configuration;
 using System.ComponentModel;
 using System.IO;
 using System.Diagnostics;
 using System.Threading.Tasks;
-using MathNet.Numerics;
 using MathNet.Numerics.LinearAlgebra.Single;
 using MathNet.Numerics.Random;
 using MathNet.Numerics.Distributions;
@@ -47,7 +44,7 @@ namespace HPSO
         m_degree = null;
         private long?
         m_bestSystemFitness = null;
-        private MathNet.Numerics.Random.RandomSource R = new MersenneTwister();
+        private RandomSource R = new MersenneTwister();
 
         private int? m_ParticleSize = null;
         private int? functionCounter = null;
@@ -342,7 +339,6 @@ namespace HPSO
 
                 all_bestfitness[i] = long.MaxValue;
              
-                all_velocity[i] = new DenseMatrix(m_VariablesNumber);
                 all_velocity[i] = DenseMatrix.CreateRandom(m_VariablesNumber, m_VariablesNumber, C);
 
                 calculateFittness(i);
@@ -446,7 +442,6 @@ namespace HPSO
 
             float w1 = (float)R.NextDouble();
             float w2 = (float)R.NextDouble();
-            float w3 = (float)R.NextDouble();
             int parentIndex = getParent(particalIndex);
             Matrix V1 = (Matrix)all_velocity[particalIndex].Multiply(m_Inertia.Value);
             Matrix localBestMatrixDiffrence = (Matrix)ConverttoMatrix(all_best[particalIndex]).Subtract(ConverttoMatrix(all_swarm[particalIndex]));
@@ -460,10 +455,7 @@ namespace HPSO
             V1= (Matrix)V1.Add(globalBestMatrixDiffrence);
             if(velocityterm)
                  V1= (Matrix)V1.Add(varianceCalculation);
-            // The clipped matrix is overwritten by the next line with V1. Because clipVelocity
-            // edits V1 in place, the stored result is still the clipped matrix.
             all_velocity[particalIndex] = clipVelocity(V1);
-            all_velocity[particalIndex] = V1;
         }
 
 
@@ -517,7 +509,7 @@ namespace HPSO
                 float SumAll = 0, SumMatrix = 0;
                 ArrayList ArrayWheels = new ArrayList();
                 int Randomindex = rand[i];
-                random1 = (float)(decimal)R.NextDecimal();
+                random1 = (float)R.NextDecimal();
 
                 for (int j = 0; j < m_VariablesNumber; j++)
                 {
@@ -607,22 +599,11 @@ namespace HPSO
         /// </summary>
         private void swapParticals(int i, int p)
         {
-            int[] best = null;
-            int[] swarm = null;
-
-
-            Matrix velocity = null;
-
-            long fitness = 0;
-            long bestfitness = 0;
-
-
-
-            best = all_best[i];
-            swarm = all_swarm[i];
-            velocity = all_velocity[i];
-            fitness = all_fitness[i];
-            bestfitness = all_bestfitness[i];
+            int[] best = all_best[i];
+            int[] swarm = all_swarm[i];
+            Matrix velocity = all_velocity[i];
+            long fitness = all_fitness[i];
+            long bestfitness = all_bestfitness[i];
 
 
             all_bestfitness[i] = all_bestfitness[p];
@@ -766,7 +747,7 @@ namespace HPSO
                 dir = new DirectoryInfo(Path.Combine(DirectoryName, subdirectory));
 
             string[] name = m_FileNameRead.Split('\\', '/');
-            string resultFilename = ""; ;
+            string resultFilename = "";
 
             // A GUID prefix gives every run its own output file, so repeated runs on the same
             // input do not overwrite each other.
@@ -800,11 +781,11 @@ namespace HPSO
                 stream.WriteLine();
             }
             stream.WriteLine();
-            stream.WriteLine(string.Format(string.Format("intializeSystem : {0}",intializeSystem)));
-            stream.WriteLine(string.Format(string.Format("LocalSearch : {0}",localSearch)));
-            stream.WriteLine(string.Format(string.Format("HuristicTerm : {0}",huristicTerm)));
-            stream.WriteLine(string.Format(string.Format("Runs : {0}",runs)));
-            stream.WriteLine(string.Format(string.Format("TotalRun : {0}",totalRun)));
+            stream.WriteLine(string.Format("intializeSystem : {0}", intializeSystem));
+            stream.WriteLine(string.Format("LocalSearch : {0}", localSearch));
+            stream.WriteLine(string.Format("HuristicTerm : {0}", huristicTerm));
+            stream.WriteLine(string.Format("Runs : {0}", runs));
+            stream.WriteLine(string.Format("TotalRun : {0}", totalRun));
             stream.WriteLine();
             stream.Close();
 
@@ -839,9 +820,9 @@ namespace HPSO
             iterationNumber = null;
             m_ParticleSize = null;
             m_Particlelevel = null;
-            System.GC.Collect();
-            System.GC.WaitForPendingFinalizers();
-            System.GC.Collect();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
         }
 
 
@@ -852,16 +833,12 @@ namespace HPSO
         /// </summary>
         public void setTempreture()
         {
-            double probability = double.Parse(System.Configuration.ConfigurationManager.AppSettings["Probability"]);
+            double probability = double.Parse(ConfigurationManager.AppSettings["Probability"]);
             int[] worst_case_solution = GenerateRandomSolution();
             int[] best_case_solution = GenerateRandomSolution();
 
-             long?  Fitness_worst_case =Total_Evaluate_For_ThreadLocal(worst_case_solution);
-
-              long?  Fitness_best_case =Total_Evaluate_For_ThreadLocal(best_case_solution);
-            long?  diff = Fitness_worst_case - Fitness_best_case;
-            diff = Math.Abs(diff.Value);
-            temperture = -(diff.Value / (Math.Log(probability)));
+            long diff = Math.Abs(Total_Evaluate_For_ThreadLocal(worst_case_solution) - Total_Evaluate_For_ThreadLocal(best_case_solution));
+            temperture = -(diff / Math.Log(probability));
          
         }
 

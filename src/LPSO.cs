@@ -8,7 +8,6 @@ using MathNet.Numerics.LinearAlgebra.Single;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using MathNet.Numerics.Distributions;
-using MathNet.Numerics.LinearAlgebra;
 using System.Diagnostics;
 
 namespace HPSO
@@ -82,11 +81,11 @@ namespace HPSO
           private void ReadFile()
           {
               FileStream fs = new FileStream(m_FileNameRead, FileMode.Open, FileAccess.Read);
-              StreamReader bre = new System.IO.StreamReader(fs);
+              StreamReader bre = new StreamReader(fs);
               string Innertext = bre.ReadToEnd();
               // Splitting on every kind of whitespace makes line breaks irrelevant, so matrices
               // may be laid out in any shape.
-              m_Lines = Innertext.Split(new   char[] { '\n', '\r', ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+              m_Lines = Innertext.Split(new char[] { '\n', '\r', ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
               bre.Close(); fs.Close();
           }
           private void GetSize()
@@ -104,7 +103,6 @@ namespace HPSO
               m_B = new long[m_VariablesNumber][];
               m_A = new long[m_VariablesNumber][];
 
-              long Sum_A = 0; long Sum_B = 0;
               m_MatrixA = new DenseMatrix(m_VariablesNumber);
               m_MatrixB = new DenseMatrix(m_VariablesNumber);
 
@@ -114,7 +112,6 @@ namespace HPSO
                   for (int j = 0; j < m_VariablesNumber; j++)
                   {
                       m_A[i][j] = long.Parse(m_Lines[shift]);
-                      Sum_A += m_A[i][j];
                       shift++;
                   }
               }
@@ -124,7 +121,6 @@ namespace HPSO
                   for (int j = 0; j < m_VariablesNumber; j++)
                   {
                       m_B[i][j] = long.Parse(m_Lines[shift]);
-                      Sum_B += m_B[i][j];
                       shift++;
                   }
               }
@@ -236,8 +232,8 @@ namespace HPSO
               m_Cof1 = float.Parse(ConfigurationManager.AppSettings.Get("cof1"));
               m_Cof2 = float.Parse(ConfigurationManager.AppSettings.Get("cof2"));
               m_Inertia = float.Parse(ConfigurationManager.AppSettings.Get("FirstInertia"));
-              m_MaxVelocity = (float)int.Parse(ConfigurationManager.AppSettings.Get("FirstMaxVelocity"));
-              m_MinVelocity = (float)int.Parse(ConfigurationManager.AppSettings.Get("FirstMinVelocity"));
+              m_MaxVelocity = int.Parse(ConfigurationManager.AppSettings.Get("FirstMaxVelocity"));
+              m_MinVelocity = int.Parse(ConfigurationManager.AppSettings.Get("FirstMinVelocity"));
               // isIncrease is true when FirstIsIncrease equals "0".
               isIncrease = ConfigurationManager.AppSettings.Get("FirstIsIncrease") == "0";
 
@@ -270,7 +266,6 @@ namespace HPSO
                   // Starts each personal best at long.MaxValue so the first evaluation always
                   // counts as an improvement.
                   all_bestfitness[i] = long.MaxValue;
-                  all_velocity[i] = new DenseMatrix(m_VariablesNumber);
                   // Initial velocities are drawn from a standard Cauchy distribution, which is
                   // heavy-tailed, so a few cells start with very large values.
                   all_velocity[i] = DenseMatrix.CreateRandom(m_VariablesNumber, m_VariablesNumber, cauch);
@@ -374,7 +369,6 @@ namespace HPSO
           {
               float rand1 = (float)R.NextDouble();
               float rand2 = (float)R.NextDouble();
-              float rand3 = (float)R.NextDouble();
               int localbest = returnlocalBest(particalIndex);
               Matrix swarmVelocity = (Matrix)all_velocity[particalIndex].Multiply(m_Inertia.Value);
               // Pull toward the personal best, expressed as the difference of the two 0/1
@@ -387,7 +381,6 @@ namespace HPSO
               swarmVelocity = (Matrix)swarmVelocity.Add(toBest);
               swarmVelocity = (Matrix)swarmVelocity.Add(toGlobalBest);
               all_velocity[particalIndex] = clipVelocity(swarmVelocity);
-              all_velocity[particalIndex] =  swarmVelocity;
 
 
           }
@@ -576,7 +569,7 @@ namespace HPSO
               fs.Write(String.Format("{0:00}:{1:00}:{2:00}.{3:00}",
                 Runtime.Hours, Runtime.Minutes, Runtime.Seconds,
                 Runtime.Milliseconds / 10));
-              fs.Write(String.Format("\t" + Runtime.TotalMilliseconds));
+              fs.Write("\t" + Runtime.TotalMilliseconds);
               fs.WriteLine();
 
               fs.Close();
