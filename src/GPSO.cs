@@ -333,7 +333,7 @@ namespace HPSO
             //high probability the new solution has gotten. 
             for (int jj = 0; jj < m_VariablesNumber; jj++)
             {
-                float sum = 0, index = 0;
+                float sum = 0, cumulative = 0;
                 ArrayList velocites = new ArrayList();
                 // Rows are visited in a random order, so no row always gets first pick of the
                 // positions.
@@ -369,9 +369,9 @@ namespace HPSO
                 {
                     for (int i = 0; i < velocites.Count; i++)
                     {
-                        index += ((RouletteWheel)velocites[i]).probability;
+                        cumulative += ((RouletteWheel)velocites[i]).probability;
                         //here is new solution produces
-                        if (index >= randomNumber || i == velocites.Count - 1)
+                        if (cumulative >= randomNumber || i == velocites.Count - 1)
                         {
                             all_swarm[particalIndex][row] = ((RouletteWheel)velocites[i]).index;
                             // Blanks out the chosen column so later rows can't pick the same

@@ -129,14 +129,14 @@ namespace HPSO
         private void ReadFile()
         {
 
-            FileStream F = new FileStream(m_FileNameRead, FileMode.Open, FileAccess.Read);
-            StreamReader R = new StreamReader(F);
-            string Line = R.ReadToEnd();
+            FileStream ioStream = new FileStream(m_FileNameRead, FileMode.Open, FileAccess.Read);
+            StreamReader sr = new StreamReader(ioStream);
+            string lines = sr.ReadToEnd();
             // Whitespace of any kind separates tokens, so the file is read as a flat token stream:
             // n first, then n*n entries of A, then n*n entries of B, row by row.
-            m_Lines = Line.Split(new char[] { '\n', '\r', ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-            R.Close();
-            F.Close();
+            m_Lines = lines.Split(new char[] { '\n', '\r', ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+            sr.Close();
+            ioStream.Close();
         }
 
         private void GetSize()
@@ -446,15 +446,15 @@ namespace HPSO
             Matrix V1 = (Matrix)all_velocity[particalIndex].Multiply(m_Inertia.Value);
             Matrix localBestMatrixDiffrence = (Matrix)ConverttoMatrix(all_best[particalIndex]).Subtract(ConverttoMatrix(all_swarm[particalIndex]));
             localBestMatrixDiffrence = (Matrix)localBestMatrixDiffrence.Multiply(w1 * m_Cof1.Value);
-            Matrix globalBestMatrixDiffrence = (Matrix)ConverttoMatrix(all_swarm[parentIndex]).Subtract(ConverttoMatrix(all_swarm[particalIndex]));
-            globalBestMatrixDiffrence = (Matrix)globalBestMatrixDiffrence.Multiply(w2 * m_Cof2.Value);
+            Matrix parentMatrixDiffrence = (Matrix)ConverttoMatrix(all_swarm[parentIndex]).Subtract(ConverttoMatrix(all_swarm[particalIndex]));
+            parentMatrixDiffrence = (Matrix)parentMatrixDiffrence.Multiply(w2 * m_Cof2.Value);
 
-            Matrix varianceCalculation = (Matrix)m_Matrixhurstic.Multiply(m_Cof3.Value);
+            Matrix heuristicBias = (Matrix)m_Matrixhurstic.Multiply(m_Cof3.Value);
 
             V1 = (Matrix)V1.Add(localBestMatrixDiffrence);
-            V1= (Matrix)V1.Add(globalBestMatrixDiffrence);
+            V1= (Matrix)V1.Add(parentMatrixDiffrence);
             if(velocityterm)
-                 V1= (Matrix)V1.Add(varianceCalculation);
+                 V1= (Matrix)V1.Add(heuristicBias);
             all_velocity[particalIndex] = clipVelocity(V1);
         }
 
@@ -501,12 +501,12 @@ namespace HPSO
             int[] rand = GenerateRandomSolution();
             float random1;
 
-            Matrix particleVelocity = (Matrix)all_velocity[particalIndex].Clone();// For refrance purpose.
-            Vector infinite = DenseVector.Create(m_VariablesNumber, float.MinValue);// For refrance purpose.
+            Matrix particleVelocity = (Matrix)all_velocity[particalIndex].Clone();
+            Vector usedColumn = DenseVector.Create(m_VariablesNumber, float.MinValue);
 
             for (int i = 0; i < m_VariablesNumber; i++)
             {
-                float SumAll = 0, SumMatrix = 0;
+                float SumAll = 0, cumulative = 0;
                 ArrayList ArrayWheels = new ArrayList();
                 int Randomindex = rand[i];
                 random1 = (float)R.NextDecimal();
@@ -543,13 +543,13 @@ namespace HPSO
                 {
                     for (int p = 0; p < ArrayWheels.Count; p++)
                     {
-                        SumMatrix += ((RouletteWheel)ArrayWheels[p]).probability;
+                        cumulative += ((RouletteWheel)ArrayWheels[p]).probability;
                         // Float rounding can leave the running sum just below random1, so the
                         // last slot takes the draw when no earlier one did.
-                        if (SumMatrix >= random1 || p == ArrayWheels.Count - 1)
+                        if (cumulative >= random1 || p == ArrayWheels.Count - 1)
                         {
                             all_swarm[particalIndex][Randomindex] = ((RouletteWheel)ArrayWheels[p]).index;
-                            particleVelocity.SetColumn(((RouletteWheel)ArrayWheels[p]).index, infinite);
+                            particleVelocity.SetColumn(((RouletteWheel)ArrayWheels[p]).index, usedColumn);
                             break;
                         }
                     }
@@ -557,7 +557,7 @@ namespace HPSO
                 else
                 {
                     all_swarm[particalIndex][Randomindex] = ((RouletteWheel)ArrayWheels[0]).index;
-                    particleVelocity.SetColumn(((RouletteWheel)ArrayWheels[0]).index, infinite);
+                    particleVelocity.SetColumn(((RouletteWheel)ArrayWheels[0]).index, usedColumn);
                     return;
                 }
             }
@@ -834,10 +834,10 @@ namespace HPSO
         public void setTempreture()
         {
             double probability = double.Parse(ConfigurationManager.AppSettings["Probability"]);
-            int[] worst_case_solution = GenerateRandomSolution();
-            int[] best_case_solution = GenerateRandomSolution();
+            int[] firstSolution = GenerateRandomSolution();
+            int[] secondSolution = GenerateRandomSolution();
 
-            long diff = Math.Abs(Total_Evaluate_For_ThreadLocal(worst_case_solution) - Total_Evaluate_For_ThreadLocal(best_case_solution));
+            long diff = Math.Abs(Total_Evaluate_For_ThreadLocal(firstSolution) - Total_Evaluate_For_ThreadLocal(secondSolution));
             temperture = -(diff / Math.Log(probability));
          
         }

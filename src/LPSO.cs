@@ -376,10 +376,10 @@ namespace HPSO
               Matrix toBest = (Matrix)ConverttoMatrix(all_best[particalIndex]).Subtract(ConverttoMatrix(all_swarm[particalIndex]));
               toBest = (Matrix)toBest.Multiply(rand1 * m_Cof1.Value);
               // Pull toward the ring neighbour's current position, scaled by cof2.
-              Matrix toGlobalBest = (Matrix)ConverttoMatrix(all_swarm[localbest]).Subtract(ConverttoMatrix(all_swarm[particalIndex]));
-              toGlobalBest = (Matrix)toGlobalBest.Multiply(rand2 * m_Cof2.Value);
+              Matrix toLocalBest = (Matrix)ConverttoMatrix(all_swarm[localbest]).Subtract(ConverttoMatrix(all_swarm[particalIndex]));
+              toLocalBest = (Matrix)toLocalBest.Multiply(rand2 * m_Cof2.Value);
               swarmVelocity = (Matrix)swarmVelocity.Add(toBest);
-              swarmVelocity = (Matrix)swarmVelocity.Add(toGlobalBest);
+              swarmVelocity = (Matrix)swarmVelocity.Add(toLocalBest);
               all_velocity[particalIndex] = clipVelocity(swarmVelocity);
 
 
