@@ -41,7 +41,7 @@ namespace HPSO
         #endregion
 
         private TimeSpan Runtime = new TimeSpan();
-        private Stopwatch stopwatch_0 = new Stopwatch();
+        private Stopwatch stopwatch = new Stopwatch();
         private readonly object m_Lock = new object();
 
         public GPSO(string directoryName, string filename, BackgroundWorker bw)
@@ -183,7 +183,7 @@ namespace HPSO
         public void RunSystem(object sender, DoWorkEventArgs e)
         {
             iteration = 0;
-            stopwatch_0.Start();
+            stopwatch.Start();
             buildSystem();
             // The search always runs a fixed 40000 rounds. There is no stop on convergence.
             while (iteration < 40000)
@@ -191,8 +191,8 @@ namespace HPSO
                 run();
                 iteration++;
             }
-            stopwatch_0.Stop();
-            Runtime = stopwatch_0.Elapsed;
+            stopwatch.Stop();
+            Runtime = stopwatch.Elapsed;
             reportProgree();
             Dispose();
         }
@@ -342,13 +342,13 @@ namespace HPSO
                 //this is for loop that create a roulette wheel
                 for (int i = 0; i < m_VariablesNumber; i++)
                 {
-                    double abc = 0;
+                    double weight = 0;
                     if (velocity[row, i] != float.MinValue)
                     {
-                        abc = velocity[row, i];
+                        weight = velocity[row, i];
                         ////logsig
-                        abc = 1 / (1 + Math.Exp(-abc));
-                        velocites.Add(new RouletteWheel(i, (float)abc));
+                        weight = 1 / (1 + Math.Exp(-weight));
+                        velocites.Add(new RouletteWheel(i, (float)weight));
                     }
                 }
                 for (int i = 0; i < velocites.Count; i++)

@@ -58,7 +58,7 @@ namespace HPSO
 
         private Stopwatch
        stopwatch_intializeSystem = new Stopwatch(),
-       stopwatch_HuristicTerm = new Stopwatch(),
+       stopwatch_HeuristicTerm = new Stopwatch(),
        stopwatch_LocalSearch = new Stopwatch(),
        stopwatch_Runs = new Stopwatch(),
        stopwatch_totalRun = new Stopwatch();
@@ -146,8 +146,8 @@ namespace HPSO
 
         private void GetArrays()
         {
-            stopwatch_HuristicTerm.Start();
-            int x = 1;
+            stopwatch_HeuristicTerm.Start();
+            int index = 1;
             m_B = new int[m_VariablesNumber][];
             m_A = new int[m_VariablesNumber][];
 
@@ -156,19 +156,19 @@ namespace HPSO
 
             m_MatrixA = new DenseMatrix(m_VariablesNumber);
             m_MatrixB = new DenseMatrix(m_VariablesNumber);
-            m_Matrixhurstic = new DenseMatrix(m_VariablesNumber);
+            m_MatrixHeuristic = new DenseMatrix(m_VariablesNumber);
 
             for (int i = 0; i < m_VariablesNumber; i++)
             {
                 m_A[i] = new int[m_VariablesNumber];
                 for (int j = 0; j < m_VariablesNumber; j++)
                 {
-                    m_A[i][j] = int.Parse(m_Lines[x]);
+                    m_A[i][j] = int.Parse(m_Lines[index]);
                     // A zero entry gives 1/0, which in float becomes positive infinity rather than
                     // throwing, so zero flows or distances carry infinity into the heuristic
                     // matrix.
                     m_MatrixA[i, j] = 1 / (float)m_A[i][j];
-                    x++;
+                    index++;
                 }
             }
 
@@ -177,17 +177,17 @@ namespace HPSO
                 m_B[i] = new int[m_VariablesNumber];
                 for (int j = 0; j < m_VariablesNumber; j++)
                 {
-                    m_B[i][j] = int.Parse(m_Lines[x]);
+                    m_B[i][j] = int.Parse(m_Lines[index]);
                     m_MatrixB[i, j] = 1 / (float)m_B[i][j];
-                    x++;
+                    index++;
                 }
             }
 
 
             // The heuristic term is the elementwise product of the reciprocals, so pairs with
             // small flow and small distance get the largest bias.
-            m_Matrixhurstic = (Matrix)m_MatrixA.PointwiseMultiply(m_MatrixB);//A * B HouRStic Term
-            stopwatch_HuristicTerm.Stop();
+            m_MatrixHeuristic = (Matrix)m_MatrixA.PointwiseMultiply(m_MatrixB);
+            stopwatch_HeuristicTerm.Stop();
         }
 
         public Matrix ConverttoMatrix(int[] result)
@@ -276,7 +276,7 @@ namespace HPSO
             stopwatch_totalRun.Stop();
             runs = stopwatch_Runs.ElapsedTicks;
             localSearch = stopwatch_LocalSearch.ElapsedTicks;
-            huristicTerm = stopwatch_HuristicTerm.ElapsedTicks;
+            heuristicTerm = stopwatch_HeuristicTerm.ElapsedTicks;
             totalRun = stopwatch_totalRun.ElapsedTicks;
             reportProgree();
             Dispose();
@@ -298,7 +298,7 @@ namespace HPSO
         private void intializeheirarchy()
         {
             int
-            constant = -1,
+            noParent = -1,
             currentParentLevelIndex = 0;
             int
                 j;
@@ -306,7 +306,7 @@ namespace HPSO
             {
                 if (i == 0)
                 {
-                    all_particalParentIndex[i] = constant;
+                    all_particalParentIndex[i] = noParent;
                 }
                 else
                 {
@@ -443,19 +443,19 @@ namespace HPSO
             float w1 = (float)R.NextDouble();
             float w2 = (float)R.NextDouble();
             int parentIndex = getParent(particalIndex);
-            Matrix V1 = (Matrix)all_velocity[particalIndex].Multiply(m_Inertia.Value);
+            Matrix newVelocity = (Matrix)all_velocity[particalIndex].Multiply(m_Inertia.Value);
             Matrix localBestMatrixDiffrence = (Matrix)ConverttoMatrix(all_best[particalIndex]).Subtract(ConverttoMatrix(all_swarm[particalIndex]));
             localBestMatrixDiffrence = (Matrix)localBestMatrixDiffrence.Multiply(w1 * m_Cof1.Value);
             Matrix parentMatrixDiffrence = (Matrix)ConverttoMatrix(all_swarm[parentIndex]).Subtract(ConverttoMatrix(all_swarm[particalIndex]));
             parentMatrixDiffrence = (Matrix)parentMatrixDiffrence.Multiply(w2 * m_Cof2.Value);
 
-            Matrix heuristicBias = (Matrix)m_Matrixhurstic.Multiply(m_Cof3.Value);
+            Matrix heuristicBias = (Matrix)m_MatrixHeuristic.Multiply(m_Cof3.Value);
 
-            V1 = (Matrix)V1.Add(localBestMatrixDiffrence);
-            V1= (Matrix)V1.Add(parentMatrixDiffrence);
+            newVelocity = (Matrix)newVelocity.Add(localBestMatrixDiffrence);
+            newVelocity= (Matrix)newVelocity.Add(parentMatrixDiffrence);
             if(velocityterm)
-                 V1= (Matrix)V1.Add(heuristicBias);
-            all_velocity[particalIndex] = clipVelocity(V1);
+                 newVelocity= (Matrix)newVelocity.Add(heuristicBias);
+            all_velocity[particalIndex] = clipVelocity(newVelocity);
         }
 
 
@@ -499,7 +499,7 @@ namespace HPSO
         private void reCalculate(int particalIndex)//global update made in one loop
         {
             int[] rand = GenerateRandomSolution();
-            float random1;
+            float randomNumber;
 
             Matrix particleVelocity = (Matrix)all_velocity[particalIndex].Clone();
             Vector usedColumn = DenseVector.Create(m_VariablesNumber, float.MinValue);
@@ -508,19 +508,19 @@ namespace HPSO
             {
                 float SumAll = 0, cumulative = 0;
                 ArrayList ArrayWheels = new ArrayList();
-                int Randomindex = rand[i];
-                random1 = (float)R.NextDecimal();
+                int row = rand[i];
+                randomNumber = (float)R.NextDecimal();
 
                 for (int j = 0; j < m_VariablesNumber; j++)
                 {
-                    double get = 0;
-                    if (particleVelocity[Randomindex, j] != float.MinValue)
+                    double weight = 0;
+                    if (particleVelocity[row, j] != float.MinValue)
                     {
-                        get = particleVelocity[Randomindex, j];
+                        weight = particleVelocity[row, j];
                         // The sigmoid maps any velocity to the range (0,1). Example: a velocity of
                         // 0 gives a weight of 0.5.
-                        get = 1 / (1 + Math.Exp(-get));
-                        ArrayWheels.Add(new RouletteWheel(j, (float)get));
+                        weight = 1 / (1 + Math.Exp(-weight));
+                        ArrayWheels.Add(new RouletteWheel(j, (float)weight));
                     }
 
 
@@ -544,11 +544,11 @@ namespace HPSO
                     for (int p = 0; p < ArrayWheels.Count; p++)
                     {
                         cumulative += ((RouletteWheel)ArrayWheels[p]).probability;
-                        // Float rounding can leave the running sum just below random1, so the
+                        // Float rounding can leave the running sum just below randomNumber, so the
                         // last slot takes the draw when no earlier one did.
-                        if (cumulative >= random1 || p == ArrayWheels.Count - 1)
+                        if (cumulative >= randomNumber || p == ArrayWheels.Count - 1)
                         {
-                            all_swarm[particalIndex][Randomindex] = ((RouletteWheel)ArrayWheels[p]).index;
+                            all_swarm[particalIndex][row] = ((RouletteWheel)ArrayWheels[p]).index;
                             particleVelocity.SetColumn(((RouletteWheel)ArrayWheels[p]).index, usedColumn);
                             break;
                         }
@@ -556,7 +556,7 @@ namespace HPSO
                 }
                 else
                 {
-                    all_swarm[particalIndex][Randomindex] = ((RouletteWheel)ArrayWheels[0]).index;
+                    all_swarm[particalIndex][row] = ((RouletteWheel)ArrayWheels[0]).index;
                     particleVelocity.SetColumn(((RouletteWheel)ArrayWheels[0]).index, usedColumn);
                     return;
                 }
@@ -624,9 +624,9 @@ namespace HPSO
         {
             string[] name = m_FileNameRead.Split('\\');
 
-            string Produceedname = ConfigurationManager.AppSettings.Get("Directory") + ConfigurationManager.AppSettings.Get("FileProducedName");
-            Produceedname = Produceedname + iterationMax + name[name.Length - 1];
-            StreamWriter stream = new StreamWriter(Produceedname);
+            string producedName = ConfigurationManager.AppSettings.Get("Directory") + ConfigurationManager.AppSettings.Get("FileProducedName");
+            producedName = producedName + iterationMax + name[name.Length - 1];
+            StreamWriter stream = new StreamWriter(producedName);
             stream.WriteLine(string.Format("Swarm Size {0}", m_ParticleSize));
             stream.WriteLine("BestResultResult");
             for (int i = 0; i < m_VariablesNumber; i++)
@@ -693,17 +693,17 @@ namespace HPSO
         /// </summary>
         private long calculateDiffrence(int[] currentposition, int index1, int index2)
         {
-            long calralation =
+            long change =
                 (long)(m_A[index1][index1] - m_A[index2][index2]) * (m_B[currentposition[index2]][currentposition[index2]] - m_B[currentposition[index1]][currentposition[index1]]) +
                   (long)(m_A[index1][index2] - m_A[index2][index1]) * (m_B[currentposition[index2]][currentposition[index1]] - m_B[currentposition[index1]][currentposition[index2]]);
             for (int i = 0; i < m_VariablesNumber; i++)
             {
                 if (i != index2 && i != index1)
-                    calralation += (long)(m_A[i][index1] - m_A[i][index2]) * (m_B[currentposition[i]][currentposition[index2]] - m_B[currentposition[i]][currentposition[index1]]) +
+                    change += (long)(m_A[i][index1] - m_A[i][index2]) * (m_B[currentposition[i]][currentposition[index2]] - m_B[currentposition[i]][currentposition[index1]]) +
                                     (long)(m_A[index1][i] - m_A[index2][i]) * (m_B[currentposition[index2]][currentposition[i]] - m_B[currentposition[index1]][currentposition[i]]);
 
             }
-            return calralation;
+            return change;
         }
 
 
@@ -783,7 +783,7 @@ namespace HPSO
             stream.WriteLine();
             stream.WriteLine(string.Format("intializeSystem : {0}", intializeSystem));
             stream.WriteLine(string.Format("LocalSearch : {0}", localSearch));
-            stream.WriteLine(string.Format("HuristicTerm : {0}", huristicTerm));
+            stream.WriteLine(string.Format("HuristicTerm : {0}", heuristicTerm));
             stream.WriteLine(string.Format("Runs : {0}", runs));
             stream.WriteLine(string.Format("TotalRun : {0}", totalRun));
             stream.WriteLine();
@@ -855,13 +855,13 @@ namespace HPSO
         string[] m_Lines;
         int m_VariablesNumber;
         int[][] m_B, m_A;
-        Matrix m_MatrixB, m_MatrixA, m_Matrixhurstic;
+        Matrix m_MatrixB, m_MatrixA, m_MatrixHeuristic;
 
 
 
         int iteration;
 
-        long intializeSystem, huristicTerm, localSearch, runs, totalRun;
+        long intializeSystem, heuristicTerm, localSearch, runs, totalRun;
     }
 
 

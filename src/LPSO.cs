@@ -518,15 +518,15 @@ namespace HPSO
               string type = "LPSO";
               var directories = dir.GetDirectories();
 
-              bool flage = false;
+              bool found = false;
               for (int i = 0; i < directories.Length; i++)
               {
                   if (directories[i].Name == type)
                   {
-                      flage = true;
+                      found = true;
                   }
               }
-              if (!flage)
+              if (!found)
               {
                   dir = dir.CreateSubdirectory(type);
               }
