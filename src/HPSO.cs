@@ -34,7 +34,7 @@ namespace HPSO
 
         private float?
         m_Inertia = null,
- m_Cof1 = null,
+        m_Cof1 = null,
         m_Cof2 = null,
         m_Cof3 = null,
         m_MaxVelocity = null,

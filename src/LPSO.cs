@@ -349,19 +349,19 @@ namespace HPSO
                   next = m_size.Value - 1;
                   previous = index + 1;
 
-          }
+              }
               // Of the two ring neighbours, the one with the lower current fitness is taken; a tie
               // goes to previous. Fitness here is the last evaluated cost, not the neighbour's
               // personal best.
               if (all_fitness[previous] > all_fitness[next])
-          {
-              localbest = next;
+              {
+                  localbest = next;
 
-          }
+              }
               else
               {
                   localbest = previous;
-          }
+              }
               return localbest;
           }
 
