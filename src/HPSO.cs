@@ -872,7 +872,7 @@ namespace HPSO
     /// One roulette-wheel slot: a location index, its sigmoid weight, and the normalized
     /// probability. The ordering puts higher probability first.
     /// </summary>
-    public class RouletteWheel : System.IComparable
+    public class RouletteWheel : IComparable
     {
         public int index;
         public float velocity, probability;
